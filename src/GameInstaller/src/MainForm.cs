@@ -45,7 +45,7 @@ public class MainForm : Form, IUserInteraction
         Height = 600;
         StartPosition = FormStartPosition.CenterScreen;
 
-        var way = new FlowLayoutPanel { FlowDirection = FlowDirection.TopDown, AutoSize = true, Dock = DockStyle.Fill, WrapContents = false };
+        var way = new FlowLayoutPanel { FlowDirection = FlowDirection.TopDown, AutoSize = true, Dock = DockStyle.Top, WrapContents = false };
         way.Controls.Add(_with);
         way.Controls.Add(_without);
         var folderRow = new FlowLayoutPanel { FlowDirection = FlowDirection.LeftToRight, AutoSize = true, WrapContents = false };
@@ -60,7 +60,7 @@ public class MainForm : Form, IUserInteraction
         _browse.TabIndex = 1;
         _wayBox.Controls.Add(way);
 
-        var versions = new FlowLayoutPanel { FlowDirection = FlowDirection.TopDown, AutoSize = true, Dock = DockStyle.Fill, WrapContents = false };
+        var versions = new FlowLayoutPanel { FlowDirection = FlowDirection.TopDown, AutoSize = true, Dock = DockStyle.Top, WrapContents = false };
         versions.Controls.Add(_stable);
         versions.Controls.Add(_testing);
         _stable.TabIndex = 0;
@@ -119,7 +119,6 @@ public class MainForm : Form, IUserInteraction
             using var dialog = new FolderBrowserDialog
             {
                 Description = "Choose the folder for Reloaded II",
-                UseDescriptionForTitle = true,
                 SelectedPath = _folder.Text,
             };
             if (dialog.ShowDialog(this) == DialogResult.OK)
@@ -246,7 +245,7 @@ public class MainForm : Form, IUserInteraction
         string folder = _folder.Text.Trim();
         if (_state.Reloaded == null)
         {
-            string? problem = InstallEngine.FolderProblem(folder, Path.GetDirectoryName(_state.GameExe ?? ""));
+            string? problem = InstallEngine.FolderProblem(folder, _state.GameExe == null ? null : Path.GetDirectoryName(_state.GameExe));
             if (problem != null)
             {
                 Error("Choose another folder", problem);
@@ -305,7 +304,7 @@ public class MainForm : Form, IUserInteraction
             return default;
         if (!InvokeRequired)
             return func();
-        return Invoke(func);
+        return (T)Invoke(func);
     }
 
     public void Log(string line)
@@ -318,9 +317,15 @@ public class MainForm : Form, IUserInteraction
                 _log.SelectedIndex = _log.Items.Count - 1;
             _live.Text = line;
             _live.AccessibleName = "Latest message: " + line;
-            _live.AccessibilityObject.RaiseAutomationNotification(
-                AutomationNotificationKind.ActionCompleted, AutomationNotificationProcessing.All, line);
+            // Mono's Windows Forms has no UI Automation: there the notification is left out.
+            try { Announce(line); } catch (TypeLoadException) { }
         });
+    }
+
+    private void Announce(string line)
+    {
+        _live.AccessibilityObject.RaiseAutomationNotification(
+            AutomationNotificationKind.ActionCompleted, AutomationNotificationProcessing.All, line);
     }
 
     public void Progress(string what, int percent)

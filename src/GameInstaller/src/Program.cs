@@ -1,0 +1,14 @@
+using System.Windows.Forms;
+
+namespace P5RAccessInstaller;
+
+public static class Program
+{
+    [STAThread]
+    public static void Main(string[] args)
+    {
+        Application.EnableVisualStyles();
+        Application.SetCompatibleTextRenderingDefault(false);
+        Application.Run(new MainForm(Options.Parse(args)));
+    }
+}
