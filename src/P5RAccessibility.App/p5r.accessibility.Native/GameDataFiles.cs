@@ -101,7 +101,7 @@ public static class GameDataFiles
 			{
 				ct.ThrowIfCancellationRequested();
 				var file = files[i];
-				var rel = Path.Combine(cpk, (file.Directory ?? "").Replace('/', '\\'), file.FileName ?? "");
+				var rel = Path.Combine(cpk, (file.Directory ?? "").Replace('/', Path.DirectorySeparatorChar), file.FileName ?? "");
 				var target = Path.Combine(tmp, rel);
 				Directory.CreateDirectory(Path.GetDirectoryName(target));
 				var fileToExtract = file;
