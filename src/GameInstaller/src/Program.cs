@@ -8,7 +8,6 @@ public static class Program
     public static void Main(string[] args)
     {
         Application.EnableVisualStyles();
-        Application.SetCompatibleTextRenderingDefault(false);
         Application.Run(new MainForm(Options.Parse(args)));
     }
 }
