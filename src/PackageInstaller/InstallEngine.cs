@@ -169,7 +169,7 @@ public sealed class InstallEngine
             return false;
         }
         // A settings file left from a Reloaded II that is gone is replaced only after asking.
-        if ((newReloaded && ReloadedSetup.ConfigExists)
+        if (newReloaded && ReloadedSetup.ConfigExists
             && !_ui.AskYesNo("Reloaded II's settings", $"Reloaded II's settings file exists but names a Reloaded that is gone:\n{ReloadedSetup.ConfigPath}\n\nReplace it with the new Reloaded II in {folder}?"))
         {
             _ui.Log("Cancelled: Reloaded II's settings were left as they are.");
@@ -182,7 +182,7 @@ public sealed class InstallEngine
         string modDir = Path.Combine(modsDir, "p5r.accessibility");
         string dataDir = Path.Combine(modDir, "GameData");
         bool extract = GameDataExtractor.CanExtract(modDir) && (kind == InstallKind.Reinstall || !GameDataExtractor.Ready(modDir, gameDir));
-        long required = todo.Sum(t => t.file.Size) + (newReloaded ? 120_000_000 : 0) + (extract ? 800 << 20 : 0);
+        long required = todo.Sum(t => t.file.Size) + (newReloaded ? 120_000_000 : 0) + (extract ? GameDataExtractor.ApproxBytes : 0);
         var drive = new DriveInfo(Path.GetPathRoot(Path.GetFullPath(modsDir))!);
         // The whole-PC steps are listed before the Continue box, so what the answer means is shown once.
         string runtimeSteps = Runtimes.HasDesktopRuntime9() && Runtimes.HasVcRuntime() ? ""
@@ -198,7 +198,7 @@ public sealed class InstallEngine
             "Where the files go:\n" +
             (newReloaded ? " · Reloaded II: " + folder + "\n" : " · Your Reloaded II: " + reloaded!.RootDir + "\n") +
             " · The mod: " + modDir + "\n" +
-            (extract ? $" · The game data the mod reads, extracted from your own game (about {Mb(838860800)}): {dataDir}\n" : "") +
+            (extract ? $" · The game data the mod reads, extracted from your own game (about {Mb(GameDataExtractor.ApproxBytes)}): {dataDir}\n" : "") +
             (newReloaded ? " · Reloaded II's settings file: " + Path.GetDirectoryName(ReloadedSetup.ConfigPath) + "\n" : "") +
             " · Shortcuts on the Desktop and in the Start menu: Persona 5 Royal - Unseen Desire" +
             runtimeSteps + "\n\nContinue?";
