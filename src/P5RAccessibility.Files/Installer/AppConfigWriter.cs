@@ -21,11 +21,11 @@ public static class AppConfigWriter
 		try { root = JsonNode.Parse(existingJson) as JsonObject ?? new JsonObject(); }
 		catch (JsonException) { root = new JsonObject(); startedOver = true; }
 
-		root["AppId"] ??= (JsonNode)"p5r.exe";
-		root["AppName"] ??= (JsonNode)"Persona 5 Royal";
-		root["AppLocation"] = (JsonNode)gameExe;
-		root["AppArguments"] ??= (JsonNode)"";
-		root["AutoInject"] ??= (JsonNode)false;
+		root["AppId"] ??= "p5r.exe";
+		root["AppName"] ??= "Persona 5 Royal";
+		root["AppLocation"] = gameExe;
+		root["AppArguments"] ??= "";
+		root["AutoInject"] ??= false;
 
 		var mods = new List<string>();
 		if (root["EnabledMods"] is JsonArray arr)
