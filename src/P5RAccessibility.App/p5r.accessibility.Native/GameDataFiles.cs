@@ -50,10 +50,10 @@ public static class GameDataFiles
 	/// </summary>
 	public static string StampOf(string gameDir)
 	{
-		IEnumerable<string> surfaces = new[] { "BASE", "EN" }
+		IEnumerable<string> archives = new[] { "BASE", "EN" }
 			.Select(c => new FileInfo(Path.Combine(gameDir, "CPK", c + ".CPK")))
 			.Select(f => f.Exists ? $"{f.Name}:{f.Length}:{f.LastWriteTimeUtc.Ticks}" : $"{f.Name}:missing");
-		return $"v{RulesVersion}|{string.Join("|", surfaces)}";
+		return $"v{RulesVersion}|{string.Join("|", archives)}";
 	}
 
 	public static bool IsLink(string dir)
@@ -104,8 +104,7 @@ public static class GameDataFiles
 				var rel = Path.Combine(cpk, (file.Directory ?? "").Replace('/', Path.DirectorySeparatorChar), file.FileName ?? "");
 				var target = Path.Combine(tmp, rel);
 				Directory.CreateDirectory(Path.GetDirectoryName(target));
-				var fileToExtract = file;
-				using var bytes = CpkHelper.ExtractFile(ref fileToExtract, fs, decrypt);
+				using var bytes = CpkHelper.ExtractFile(ref file, fs, decrypt);
 				File.WriteAllBytes(target, bytes.Span.ToArray());
 				taken++;
 				progress?.Invoke($"Extracting the game data from {cpk}.CPK", (i + 1) * 100 / Math.Max(1, files.Length));
